@@ -31,11 +31,14 @@ namespace ConsoleApplication1
             string model = Console.In.ReadLine();
 
             //Construct the VIP
-            string inputString = "USB0::0x2b70::0x002" + (int.Parse(model) - 1) + "::" + serialNumber + "::0::INSTR";
+            // A choice that is not a number counts as 0, which no model has, so the open fails.
+            int.TryParse(model, out int modelNumber);
+            string inputString = "USB0::0x2b70::0x002" + (modelNumber - 1) + "::" + serialNumber + "::0::INSTR";
 
             //Open the PLS
             status = Visa.Open(rmSession, inputString, (ViAccessMode.VI_EXCLUSIVE_LOCK), 5000, out PLSSession);
-            // Only the open is checked; later status values are overwritten without being tested.
+            // Only the open and the wait for each reading are checked; other status values are
+            // overwritten without being tested.
             if (status != ViStatus.VI_SUCCESS)
             {
                 Visa.StatusDesc(rmSession, status, strBuilder);
@@ -75,11 +78,18 @@ namespace ConsoleApplication1
                 status = Visa.Printf(PLSSession, ":INITiate:IMMediate\n");
                 status = Visa.Printf(PLSSession, "*OPC?\n");
                 // The *OPC? reply arrives only after the triggered measurement completes, so a
-                // read timeout is retried until the reply comes.
+                // read timeout is retried, ten times at most, until the reply comes.
+                int tries = 0;
                 do
                 {
                     status = Visa.Scanf(PLSSession, "%T", strBuilder);
-                } while (status == ViStatus.VI_ERROR_TMO);
+                } while (status == ViStatus.VI_ERROR_TMO && ++tries < 10);
+                if (status < 0)
+                {
+                    Visa.StatusDesc(PLSSession, status, strBuilder);
+                    Console.Out.WriteLine("viScanf: " + strBuilder);
+                    break;
+                }
                 // Fetched only once the wait above has consumed the *OPC? reply, so this read
                 // returns the power value.
                 status = Visa.Printf(PLSSession, "FETCh:SCALar:POWer:AC?\n");
