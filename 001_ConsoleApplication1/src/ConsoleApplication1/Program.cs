@@ -30,13 +30,13 @@ namespace ConsoleApplication1
             Console.Out.WriteLine("Select a model (1 - PLS-06, 2 - PLS-26, 3 - PLS-50):");
             string model = Console.In.ReadLine();
 
-            //Construct the VIP
+            //Construct the resource name
             // A choice that is not a number counts as 0, which no model has, so the open fails.
             int.TryParse(model, out int modelNumber);
-            string inputString = "USB0::0x2b70::0x002" + (modelNumber - 1) + "::" + serialNumber + "::0::INSTR";
+            string resourceName = "USB0::0x2b70::0x002" + (modelNumber - 1) + "::" + serialNumber + "::0::INSTR";
 
             //Open the PLS
-            status = Visa.Open(rmSession, inputString, (ViAccessMode.VI_EXCLUSIVE_LOCK), 5000, out PLSSession);
+            status = Visa.Open(rmSession, resourceName, ViAccessMode.VI_EXCLUSIVE_LOCK, 5000, out PLSSession);
             // Only the open and the wait for each reading are checked; other status values are
             // overwritten without being tested.
             if (status != ViStatus.VI_SUCCESS)
