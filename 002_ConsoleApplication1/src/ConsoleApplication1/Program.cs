@@ -120,7 +120,7 @@ namespace ConsoleApplication1
             // Trace is divided to blocks of 32-bits, which equals size/4 blocks
             int blocks = (int)size / 4;
             // Trace values
-            float[] bin = new float[size];
+            float[] trace = new float[size];
             // Go through all 32-bits pieces of data
             for (int k = 0; k < blocks; k++)
             {
@@ -134,8 +134,8 @@ namespace ConsoleApplication1
                     for (int j = 0; j < 4; j++)
                         chunk[3 - j] = rspBuffer[4 * k + j];
                     // Finally we have trace data in dBm
-                    bin[k] = BitConverter.ToSingle(chunk, 0);
-                    Console.Out.Write(bin[k] + " ");
+                    trace[k] = BitConverter.ToSingle(chunk, 0);
+                    Console.Out.Write(trace[k] + " ");
                 }
                 catch
                 {
